@@ -1,0 +1,9 @@
+using System;
+
+namespace Zallatra.Visio.Domain.Interfaces
+{
+    public interface ILogger
+    {
+        void WriteError(Exception exception);
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace ChromeTabs
+{
+    /// <summary>
+    /// Tab with a close button: a click raises Closing, removes the tab from its ChromeTabControl,
+    /// then raises Closed.
+    /// </summary>
+    [TemplatePart(Name = "PART_CloseButton", Type = typeof(ButtonBase))]
+    public class ChromeTabItem : TabItem
+    {
+        public event EventHandler Closing;
+
+        public event EventHandler Closed;
+
+        static ChromeTabItem()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(ChromeTabItem), new FrameworkPropertyMetadata(typeof(ChromeTabItem)));
+        }
+
+        public override void OnApplyTemplate()
+        {
+            base.OnApplyTemplate();
+            if (GetTemplateChild("PART_CloseButton") is ButtonBase closeButton)
+            {
+                closeButton.Click += (sender, e) => Close();
+            }
+        }
+
+        private void Close()
+        {
+            Closing?.Invoke(this, EventArgs.Empty);
+            (ItemsControl.ItemsControlFromItemContainer(this) as ChromeTabControl)?.RemoveTab(this);
+            Closed?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}
