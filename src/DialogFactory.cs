@@ -81,7 +81,7 @@ namespace Zallatra.Visio
         public void ShowCard(ChartItemType itemType)
         {
             ApplyEffect();
-            if (itemType == ChartItemType.None)
+            if (itemType == ChartItemType.DatastoreEntity)
             {
                 ShowCard card = new ShowCard(applicationContext)
                 {

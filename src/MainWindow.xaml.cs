@@ -928,7 +928,7 @@ namespace Zallatra.Visio {
         }
 
         private void SetSideEntityCard() {
-            grEntityCardContent.Child = presenter.GetSideCardControl();
+            grEntityCardContent.Child = (UIElement)presenter.GetSideCardControl();
         }
 
         #endregion

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace Zallatra.Visio.Domain
@@ -44,15 +45,63 @@ namespace Zallatra.Visio.Domain
         }
     }
 
-    // SKELETON: to be written.
+    /// <summary>
+    /// The chart's undo and redo: each step keeps the whole state (items, geometries, relations)
+    /// as the chart's serializer writes it.
+    /// </summary>
     public class ChartHistory
     {
-        public int UndoLength => throw new NotImplementedException();
+        private readonly Chart chart;
+        private readonly Stack<string> undo = new Stack<string>();
+        private readonly Stack<string> redo = new Stack<string>();
 
-        public int RedoLength => throw new NotImplementedException();
+        internal ChartHistory(Chart chart)
+        {
+            this.chart = chart;
+        }
 
-        public void Undo() => throw new NotImplementedException();
+        public int UndoLength => undo.Count;
 
-        public void Redo() => throw new NotImplementedException();
+        public int RedoLength => redo.Count;
+
+        /// <summary>
+        /// The state the chart is in after its last recorded change.
+        /// </summary>
+        internal string Current { get; set; }
+
+        public void Undo()
+        {
+            Step(undo, redo);
+        }
+
+        public void Redo()
+        {
+            Step(redo, undo);
+        }
+
+        /// <summary>
+        /// A change was made: the state before it can be undone, nothing can be redone.
+        /// </summary>
+        internal void Record(string before)
+        {
+            undo.Push(before);
+            redo.Clear();
+        }
+
+        internal void Reset(string state)
+        {
+            undo.Clear();
+            redo.Clear();
+            Current = state;
+        }
+
+        private void Step(Stack<string> from, Stack<string> to)
+        {
+            if (from.Count == 0)
+                return;
+            to.Push(Current);
+            Current = from.Pop();
+            chart.RestoreState(Current);
+        }
     }
 }

@@ -274,11 +274,14 @@ namespace Zallatra.Visio.Controls
         {
             foreach (ChartItem item in this.presenter.Chart.SelectedChartItems)
             {
-                if (item.ItemType == ChartItemType.Entity || item.ItemType == ChartItemType.DataBaseEntity)
+                if (item.ItemType == ChartItemType.Entity)
                 {
-                    // Both Entity and DataBaseEntity are cast to VertexVisual here. An
-                    // EntityVisual stored for an Entity must therefore be a VertexVisual, or this
-                    // cast throws.
+                    EntityVisual visual = (EntityVisual)this.chartItemVisuals[item.ChartId];
+                    visual.SetSelected(value);
+                }
+
+                if (item.ItemType == ChartItemType.DataBaseEntity)
+                {
                     VertexVisual visual = (VertexVisual)this.chartItemVisuals[item.ChartId];
                     visual.SetSelected(value);
                 }

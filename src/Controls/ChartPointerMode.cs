@@ -201,7 +201,7 @@ namespace Zallatra.Visio.Controls
             // coordinates, instead of starting a selection.
             if (owner.MainWindow.GetAddingItemType() != null)
             {
-                owner.AddItem(e.GetPosition(owner.MainWindow), e.GetPosition(owner.cnvMainChart));
+                owner.AddItem(e.GetPosition((IInputElement)owner.MainWindow), e.GetPosition(owner.cnvMainChart));
                 owner.MainWindow.EndAddingItem();
             }
             else

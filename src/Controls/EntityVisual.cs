@@ -215,5 +215,14 @@ namespace Zallatra.Visio.Controls {
 
             }
         }
+
+        /// <summary>
+        /// Redraws the entity with the selection border on or off.
+        /// </summary>
+        internal void SetSelected(bool value) {
+            innerGeometry.IsSelected = value;
+            Prepare(innerGeometry);
+            Draw();
+        }
     }
 }
