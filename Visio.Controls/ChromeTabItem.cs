@@ -6,8 +6,8 @@ using System.Windows.Controls.Primitives;
 namespace ChromeTabs
 {
     /// <summary>
-    /// Tab with a close button: a click raises Closing, removes the tab from its ChromeTabControl,
-    /// then raises Closed.
+    /// Tab with a close button: a click selects the tab, raises Closing, removes the tab from its
+    /// ChromeTabControl, then raises Closed.
     /// </summary>
     [TemplatePart(Name = "PART_CloseButton", Type = typeof(ButtonBase))]
     public class ChromeTabItem : TabItem
@@ -32,6 +32,8 @@ namespace ChromeTabs
 
         private void Close()
         {
+            // Selected first: the handlers of Closing act on the selected tab.
+            IsSelected = true;
             Closing?.Invoke(this, EventArgs.Empty);
             (ItemsControl.ItemsControlFromItemContainer(this) as ChromeTabControl)?.RemoveTab(this);
             Closed?.Invoke(this, EventArgs.Empty);

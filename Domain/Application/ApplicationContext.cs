@@ -88,7 +88,15 @@ namespace Zallatra.Visio.Domain
         public void RemoveChart(IChartReader chart)
         {
             charts.Remove(chart);
-            chart.FilesManager.Clear();
+            try
+            {
+                chart.FilesManager.Clear();
+            }
+            catch (Exception exception)
+            {
+                // An icon still open in a view keeps its file.
+                Logger.WriteError(exception);
+            }
             if (ActiveChart == chart)
                 ActiveChart = null;
         }

@@ -88,6 +88,8 @@ namespace Zallatra.Visio.Domain
         {
             if (string.IsNullOrEmpty(iconName))
                 return null;
+            // A name taken from a file Uri's segments comes escaped.
+            iconName = Uri.UnescapeDataString(iconName);
             var local = Path.Combine(FilesManager.ResourcesDirectory, iconName);
             if (System.IO.File.Exists(local))
                 return new Uri(Path.GetFullPath(local));
@@ -245,7 +247,7 @@ namespace Zallatra.Visio.Domain
             if (geometry is EntityGeometry entityGeometry)
                 entityGeometry.IsFolded = IsFolding;
             var itemRenderer = renderer.GetItem(item);
-            itemRenderer.Prepare(geometry);
+            itemRenderer.Prepare(geometry.Clone());
             itemRenderer.Draw();
             sizes[item.ChartId] = new Size(itemRenderer.Width, itemRenderer.Height);
             var box = GetBox(item);
@@ -443,9 +445,11 @@ namespace Zallatra.Visio.Domain
             if (undoableDepth == 0 || --undoableDepth > 0)
                 return;
             var state = GetState();
-            if (state != undoableBase)
-                History.Record(undoableBase);
+            if (state == undoableBase)
+                return;
+            History.Record(undoableBase);
             History.Current = state;
+            ChartModified?.Invoke(this, EventArgs.Empty);
         }
 
         public void RemoveNoFrame()
@@ -467,17 +471,21 @@ namespace Zallatra.Visio.Domain
         }
 
         /// <summary>
-        /// After every change: the chart is modified, the history learns the new state (recording
-        /// the one before an undoable change) and ChartModified is raised.
+        /// After every command: unless it changed nothing, the chart is modified, the history
+        /// learns the new state (recording the one before an undoable change) and ChartModified is
+        /// raised.
         /// </summary>
         internal void OnChanged()
         {
             if (undoableDepth == 0)
             {
                 var state = GetState();
-                if (commandBase != null && commandBase != state)
-                    History.Record(commandBase);
+                var before = commandBase;
                 commandBase = null;
+                if (state == History.Current)
+                    return;
+                if (before != null && before != state)
+                    History.Record(before);
                 History.Current = state;
             }
             MarkModified();

@@ -829,6 +829,9 @@ namespace Zallatra.Visio.Controls
             VertexVisual vertexVisual = sender as VertexVisual;
             if (vertexVisual != null)
             {
+                // The card shows the selection, so the double-clicked item becomes the selection.
+                this.presenter.ClearSelection();
+                this.presenter.AddChartItemToSelection(vertexVisual.DataContext, false);
                 this.dlgFactory.ShowCard(vertexVisual.DataContext.ItemType);
             }
             e.Handled = true;

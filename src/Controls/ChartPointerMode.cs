@@ -79,6 +79,7 @@ namespace Zallatra.Visio.Controls
                     owner.VertexVisual_MouseLeftButtonDown(chartItemVisual, e);
                     mouseHandlingMode = MouseHandlingMode.DraggingItems;
                     owner.StartMoveItem();
+                    owner.cnvMainChart.CaptureMouse();
                 }
             }
             else
@@ -108,6 +109,7 @@ namespace Zallatra.Visio.Controls
                         {
                             mouseHandlingMode = MouseHandlingMode.DraggingRelationNode;
                             owner.StartMoveItem();
+                            owner.cnvMainChart.CaptureMouse();
                         }
                     }
                 }
@@ -253,6 +255,12 @@ namespace Zallatra.Visio.Controls
 
         private void BottomLayerCloseMode()
         {
+            // A drag released off its item ends as one released on it.
+            if (mouseHandlingMode == MouseHandlingMode.DraggingItems || mouseHandlingMode == MouseHandlingMode.DraggingRelationNode)
+            {
+                TopLayerCloseMode();
+                return;
+            }
             if (mouseHandlingMode == MouseHandlingMode.None)
                 return;
             // The rectangle is applied only if the band was really drawn; a click that stayed
@@ -273,6 +281,7 @@ namespace Zallatra.Visio.Controls
             if (mouseHandlingMode == MouseHandlingMode.DraggingItems || mouseHandlingMode == MouseHandlingMode.DraggingRelationNode)
             {
                 owner.EndMoveItem();
+                owner.cnvMainChart.ReleaseMouseCapture();
             }
 
             mouseHandlingMode = MouseHandlingMode.None;

@@ -431,9 +431,9 @@ namespace Zallatra.Visio.ViewModel
 
         /// <summary>
         /// Returns null when there is no chart, or when the selection is not exactly one item of a
-        /// type with a side card. Entities and relations use the application's own side card;
-        /// datastore entities ask the active connection's datastore. The datastore is looked up
-        /// first, so a valid active connection id must be set whenever a chart is active.
+        /// type with a side card. Entities and text blocks use the application's own side card;
+        /// datastore entities ask the active connection's datastore, and get none while no
+        /// connection is active.
         /// </summary>
         public object GetSideCardControl()
         {
@@ -448,11 +448,11 @@ namespace Zallatra.Visio.ViewModel
             {
                 ChartItem item = selection.First();
 
-                if (item.ItemType == ChartItemType.Entity || item.ItemType == ChartItemType.Relation)
+                if (item.ItemType == ChartItemType.Entity || item.ItemType == ChartItemType.TextBlock)
                     return dialogFactory.GetItemSideCard(item);
 
                 if (item.ItemType == ChartItemType.DatastoreEntity)
-                    return datastore.GetEntitySideCardControl(item);
+                    return datastore?.GetEntitySideCardControl(item);
             }
 
             return null;
