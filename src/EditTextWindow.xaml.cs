@@ -54,11 +54,6 @@ namespace Zallatra.Visio
 
         private void BtnOk_OnClick(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(presenter.Text))
-            {
-                applicationContext.DialogFactory.ShowWarning("Введите текст.");
-                return;
-            }
             if (textBlock == null)
             {
                 presenter.AddTextToChart(positionText.X, positionText.Y);
