@@ -7,8 +7,9 @@ namespace Zallatra.Visio.Domain.Algorithms
 {
     /// <summary>
     /// Fruchterman–Reingold layout: items repel each other, relations pull their ends together
-    /// towards the optimal length, the moves shrink as the layout cools; then boxes that still
-    /// overlap are pushed apart.
+    /// towards the optimal length, the moves shrink as the layout cools and stay inside a frame of
+    /// the items' count times the optimal length squared; then boxes that still overlap are pushed
+    /// apart.
     /// </summary>
     public class ForceDirectedLayout
     {
@@ -36,6 +37,8 @@ namespace Zallatra.Visio.Domain.Algorithms
             var k = optimalLength;
             var initialTemperature = k * Math.Sqrt(count);
             var lastPercent = -1;
+            var half = k * Math.Sqrt(count) / 2;
+            var middle = new Point(positions.Sum(p => p.X) / Math.Max(1, count), positions.Sum(p => p.Y) / Math.Max(1, count));
 
             for (var iteration = 0; iteration < iterationCount; iteration++)
             {
@@ -68,6 +71,9 @@ namespace Zallatra.Visio.Domain.Algorithms
                     var length = displacement[i].Length;
                     if (length > 0)
                         positions[i] += displacement[i] / length * Math.Min(length, temperature);
+                    positions[i] = new Point(
+                        Math.Max(middle.X - half, Math.Min(middle.X + half, positions[i].X)),
+                        Math.Max(middle.Y - half, Math.Min(middle.Y + half, positions[i].Y)));
                 }
 
                 var percent = (iteration + 1) * 90 / iterationCount;

@@ -172,8 +172,8 @@ namespace Zallatra.Visio.Domain
         }
 
         /// <summary>
-        /// Joins the other entity's types, attribute values (overwriting or only filling gaps) and
-        /// data sources into the entity.
+        /// Joins the other entity's types, attribute values and data sources into the entity,
+        /// overwriting or only filling gaps (a data source it already holds keeps its key).
         /// </summary>
         private static void JoinEntity(Entity entity, Entity other, bool overwrite)
         {
@@ -190,7 +190,7 @@ namespace Zallatra.Visio.Domain
             if (entity is DatastoreEntity datastoreEntity && other is DatastoreEntity otherDatastoreEntity)
             {
                 var backend = otherDatastoreEntity.Backend;
-                foreach (var connection in backend.GetConnections())
+                foreach (var connection in backend.GetConnections().Where(c => overwrite || !datastoreEntity.Backend.GetConnections().Contains(c)))
                     datastoreEntity.Backend.Add(connection, backend.GetDataSourceName(connection), backend.GetKey(connection));
             }
         }

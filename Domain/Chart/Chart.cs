@@ -584,7 +584,7 @@ namespace Zallatra.Visio.Domain
             OnSelectionChanged();
             OnChanged();
 
-            foreach (var icon in content.Items.OfType<IIconChartItem>().Select(i => i.IconName).Where(n => !string.IsNullOrEmpty(n)).Distinct())
+            foreach (var icon in content.Items.OfType<IIconChartItem>().Select(i => i.IconName).Where(n => !string.IsNullOrEmpty(n)).Select(Uri.UnescapeDataString).Distinct())
             {
                 var source = Path.Combine(FilesManager.ResourcesDirectory, icon);
                 var destination = Path.Combine(target.FilesManager.ResourcesDirectory, icon);
