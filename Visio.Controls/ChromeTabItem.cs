@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -6,8 +7,8 @@ using System.Windows.Controls.Primitives;
 namespace ChromeTabs
 {
     /// <summary>
-    /// Tab with a close button: a click selects the tab, raises Closing, removes the tab from its
-    /// ChromeTabControl, then raises Closed.
+    /// Tab with a close button: a click selects the tab, raises Closing with a CancelEventArgs and,
+    /// unless a handler cancels it, removes the tab from its ChromeTabControl, then raises Closed.
     /// </summary>
     [TemplatePart(Name = "PART_CloseButton", Type = typeof(ButtonBase))]
     public class ChromeTabItem : TabItem
@@ -34,7 +35,12 @@ namespace ChromeTabs
         {
             // Selected first: the handlers of Closing act on the selected tab.
             IsSelected = true;
-            Closing?.Invoke(this, EventArgs.Empty);
+            var closing = new CancelEventArgs();
+            Closing?.Invoke(this, closing);
+            if (closing.Cancel)
+            {
+                return;
+            }
             (ItemsControl.ItemsControlFromItemContainer(this) as ChromeTabControl)?.RemoveTab(this);
             Closed?.Invoke(this, EventArgs.Empty);
         }

@@ -273,7 +273,7 @@ namespace Zallatra.Visio {
         #region Private
 
         private void NewTab_Closing (object sender, EventArgs e) {
-            BeforeCloseTab((ChromeTabs.ChromeTabItem) sender);
+            ((System.ComponentModel.CancelEventArgs) e).Cancel = !BeforeCloseTab((ChromeTabs.ChromeTabItem) sender);
         }
 
         private void NewTab_Closed (object sender, EventArgs e) {

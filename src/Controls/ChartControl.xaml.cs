@@ -736,11 +736,12 @@ namespace Zallatra.Visio.Controls
         internal void VertexVisual_MouseLeftButtonUp(ChartItemVisual vertex, MouseButtonEventArgs e)
         {
             // A release at essentially the press position counts as a click, not a drag. Without
-            // Ctrl, the item is then added to the selection again in non-additive mode.
+            // Ctrl, the item then becomes the only selection.
             if ((e.GetPosition(this.cnvMainChart) - this.origMouseDownPoint).Length < 0.0001)
             {
                 if (!Keyboard.IsKeyDown(Key.LeftCtrl) && !Keyboard.IsKeyDown(Key.RightCtrl))
                 {
+                    this.ClearSelection();
                     this.presenter.AddChartItemToSelection(vertex.DataContext, false);
                 }
             }
@@ -773,6 +774,8 @@ namespace Zallatra.Visio.Controls
             // Only one tip is open at a time; the previous one is closed before a new one is
             // created.
             this.CloseCurrentEntityTip();
+            // The drag's capture is released first, so that a click elsewhere closes the tip.
+            this.cnvMainChart.ReleaseMouseCapture();
 
             var transformer = this.cnvMainChart.TransformToAncestor(this);
             var tl = vertex.ContentBounds.TopLeft;
