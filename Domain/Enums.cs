@@ -6,7 +6,6 @@ namespace Zallatra.Visio.Domain
     /// </summary>
     public enum ChartItemType
     {
-        None,
         Entity,
         DatastoreEntity,
         DataBaseEntity = DatastoreEntity,

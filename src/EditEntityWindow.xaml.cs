@@ -55,7 +55,7 @@ namespace Zallatra.Visio
             EntityIconSource = presenter.IconUri;
             foreach (var attribute in presenter.Attributes)
             {
-                AddAttributeRow(attribute.Label);
+                attributeBoxes[attribute.Label] = AddAttributeRow(grAttributes, attribute.Label);
             }
             DataContext = presenter;
             presenter.InitView();
@@ -111,18 +111,21 @@ namespace Zallatra.Visio
             gbCard.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        private void AddAttributeRow(string label)
+        /// <summary>
+        /// Adds a row of the attribute's caption and its box to the grid; returns the box.
+        /// </summary>
+        internal static TextBox AddAttributeRow(Grid grid, string label)
         {
-            grAttributes.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var row = grAttributes.RowDefinitions.Count - 1;
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var row = grid.RowDefinitions.Count - 1;
             var caption = new Label { Content = label + ":" };
             var box = new TextBox { Margin = new Thickness(2), VerticalContentAlignment = VerticalAlignment.Center };
             Grid.SetRow(caption, row);
             Grid.SetRow(box, row);
             Grid.SetColumn(box, 1);
-            grAttributes.Children.Add(caption);
-            grAttributes.Children.Add(box);
-            attributeBoxes[label] = box;
+            grid.Children.Add(caption);
+            grid.Children.Add(box);
+            return box;
         }
 
         private void BtnChangeIcon_OnClick(object sender, RoutedEventArgs e)

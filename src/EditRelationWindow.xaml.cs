@@ -39,18 +39,7 @@ namespace Zallatra.Visio
             grAttributes.RowDefinitions.Clear();
             attributeBoxes.Clear();
             foreach (var attribute in attributes)
-            {
-                grAttributes.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                var row = grAttributes.RowDefinitions.Count - 1;
-                var caption = new Label { Content = attribute.Label + ":" };
-                var box = new TextBox { Margin = new Thickness(2), VerticalContentAlignment = VerticalAlignment.Center };
-                Grid.SetRow(caption, row);
-                Grid.SetRow(box, row);
-                Grid.SetColumn(box, 1);
-                grAttributes.Children.Add(caption);
-                grAttributes.Children.Add(box);
-                attributeBoxes[attribute.Label] = box;
-            }
+                attributeBoxes[attribute.Label] = EditEntityWindow.AddAttributeRow(grAttributes, attribute.Label);
         }
 
         public object GetAttributeValue(string name)
@@ -84,14 +73,7 @@ namespace Zallatra.Visio
         /// </summary>
         private void ShowAttributesOf(RelationSubType type)
         {
-            if (type == null)
-            {
-                UpdateAttributeGrid(new List<BaseEntityAttribute>());
-                return;
-            }
-            UpdateAttributeGrid(type.Attributes
-                .Where(a => a.IsDisplay && type.Parent.Attributes.Any(p => p.DbName == a.DbName))
-                .Cast<BaseEntityAttribute>().ToList());
+            UpdateAttributeGrid(type == null ? new List<BaseEntityAttribute>() : presenter.GetAttributes(type));
         }
 
         private void RbExistingType_OnChecked(object sender, RoutedEventArgs e)

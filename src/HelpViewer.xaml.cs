@@ -35,7 +35,6 @@ namespace Zallatra.Visio
             var node = presenter.GetNodeById(id);
             if (node == null) return;
             pendingNode = node;
-            if (IsLoaded) ShowPendingNode();
         }
 
         private void ShowPendingNode()

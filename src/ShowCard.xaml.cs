@@ -13,13 +13,10 @@ namespace Zallatra.Visio
     /// </summary>
     public partial class ShowCard : Window, IShowCardView
     {
-        private readonly ShowCardPresenter presenter;
-
         public ShowCard(IApplicationContext appContext)
         {
             InitializeComponent();
-            presenter = new ShowCardPresenter(this, appContext);
-            presenter.InitView();
+            new ShowCardPresenter(this, appContext).InitView();
         }
 
         public void FillCards(Dictionary<string, object> tabs)

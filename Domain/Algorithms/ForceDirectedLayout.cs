@@ -37,7 +37,7 @@ namespace Zallatra.Visio.Domain.Algorithms
             var k = optimalLength;
             var initialTemperature = k * Math.Sqrt(count);
             var lastPercent = -1;
-            var half = k * Math.Sqrt(count) / 2;
+            var half = initialTemperature / 2;
             var middle = new Point(positions.Sum(p => p.X) / Math.Max(1, count), positions.Sum(p => p.Y) / Math.Max(1, count));
 
             for (var iteration = 0; iteration < iterationCount; iteration++)

@@ -88,15 +88,7 @@ namespace Zallatra.Visio.Domain
         public void RemoveChart(IChartReader chart)
         {
             charts.Remove(chart);
-            try
-            {
-                chart.FilesManager.Clear();
-            }
-            catch (Exception exception)
-            {
-                // An icon still open in a view keeps its file.
-                Logger.WriteError(exception);
-            }
+            ClearFiles(chart);
             if (ActiveChart == chart)
                 ActiveChart = null;
         }
@@ -118,18 +110,22 @@ namespace Zallatra.Visio.Domain
         {
             DataConnector.CloseAll();
             foreach (var chart in charts)
-            {
-                try
-                {
-                    chart.FilesManager.Clear();
-                }
-                catch (Exception exception)
-                {
-                    Logger.WriteError(exception);
-                }
-            }
+                ClearFiles(chart);
             charts.Clear();
             ActiveChart = null;
+        }
+
+        private void ClearFiles(IChartReader chart)
+        {
+            try
+            {
+                chart.FilesManager.Clear();
+            }
+            catch (Exception exception)
+            {
+                // An icon still open in a view keeps its file.
+                Logger.WriteError(exception);
+            }
         }
     }
 }

@@ -16,8 +16,6 @@ namespace Zallatra.Visio.Domain
     /// </summary>
     public class DataConnection
     {
-        public string Id { get; set; }
-
         public string Name { get; set; }
 
         public bool IsActive { get; set; }
@@ -67,16 +65,16 @@ namespace Zallatra.Visio.Domain
 
         /// <summary>
         /// Opens the configuration's data source and returns its connection id. A configuration
-        /// already known (by reference or name) reconnects under its own id.
+        /// already known by name reconnects under its own id.
         /// </summary>
         public string Connect(Configuration configuration)
         {
-            var id = configurations.FirstOrDefault(c => ReferenceEquals(c.Value, configuration) || c.Value.Name == configuration.Name).Key;
+            var id = configurations.FirstOrDefault(c => c.Value.Name == configuration.Name).Key;
             if (id == null)
             {
                 id = "connection" + ++lastId;
                 configurations.Add(id, configuration);
-                connections.Add(id, new DataConnection { Id = id, Name = configuration.Name });
+                connections.Add(id, new DataConnection { Name = configuration.Name });
             }
             else
             {
@@ -110,7 +108,7 @@ namespace Zallatra.Visio.Domain
         /// </summary>
         public void CloseConnection(string connectionId, bool isByError)
         {
-            if (connectionId == null || !connections.TryGetValue(connectionId, out var connection))
+            if (connectionId == null || !connections.ContainsKey(connectionId))
                 return;
 
             if (isByError)
@@ -118,9 +116,23 @@ namespace Zallatra.Visio.Domain
             else
                 ConnectionClosing?.Invoke(this, connectionId);
 
-            if (dataStores.TryGetValue(connectionId, out var datastore))
+            CloseDatastore(connectionId);
+        }
+
+        /// <summary>
+        /// Closes every open connection without events (the program ends).
+        /// </summary>
+        internal void CloseAll()
+        {
+            foreach (var id in dataStores.Keys.ToList())
+                CloseDatastore(id);
+        }
+
+        private void CloseDatastore(string id)
+        {
+            if (dataStores.TryGetValue(id, out var datastore))
             {
-                dataStores.Remove(connectionId);
+                dataStores.Remove(id);
                 try
                 {
                     datastore.Close();
@@ -130,32 +142,12 @@ namespace Zallatra.Visio.Domain
                     logger.WriteError(exception);
                 }
             }
-            connection.IsActive = false;
-        }
-
-        /// <summary>
-        /// Closes every open connection without events (the program ends).
-        /// </summary>
-        internal void CloseAll()
-        {
-            foreach (var pair in dataStores.ToList())
-            {
-                try
-                {
-                    pair.Value.Close();
-                }
-                catch (Exception exception)
-                {
-                    logger.WriteError(exception);
-                }
-                connections[pair.Key].IsActive = false;
-            }
-            dataStores.Clear();
+            connections[id].IsActive = false;
         }
 
         public string GetConnectionIdByName(string name)
         {
-            return connections.Values.FirstOrDefault(c => c.Name == name)?.Id;
+            return connections.FirstOrDefault(c => c.Value.Name == name).Key;
         }
 
         public IReadOnlyDictionary<string, List<EntityType>> GetAllEntityTypes()

@@ -75,7 +75,7 @@ namespace Zallatra.Visio.Domain
             {
                 case ChartCommands.SetEntityFrame:
                 case ChartCommands.ClearEntityFrame:
-                    return entities.Count > 0 || selection.OfType<TextBlock>().Any();
+                    return selection.Count > 0;
                 case ChartCommands.IncreaseIcon:
                 case ChartCommands.DecreaseIcon:
                     return entities.Count > 0;
@@ -86,7 +86,7 @@ namespace Zallatra.Visio.Domain
                 case ChartCommands.MergeEntities:
                     return entities.Count >= 2 && entities.All(e => e.ItemType == entities[0].ItemType);
                 case ChartCommands.AddRelation:
-                    return selection.Count == 2 && selection.All(i => i is ITypedItem);
+                    return selection.Count == 2;
                 default:
                     return true;
             }
@@ -99,7 +99,6 @@ namespace Zallatra.Visio.Domain
         private void AddItems(Dictionary<string, object> parameters)
         {
             var given = (List<ChartItem>)parameters["Items"];
-            var highlight = parameters.TryGetValue("HighlightColor", out var color) ? color as string : null;
             var algorithm = parameters.TryGetValue("Algorithm", out var value) ? value as LinearAlgorithm : null;
             var isSelected = parameters.TryGetValue("IsSelected", out var selected) && selected is bool b && b;
 
@@ -132,13 +131,7 @@ namespace Zallatra.Visio.Domain
                 {
                     UpdateItem(existing, item);
                 }
-                var geometry = geometries[existing.ChartId];
-                if (!string.IsNullOrEmpty(highlight) && geometry is EntityGeometry entityGeometry)
-                {
-                    entityGeometry.FrameColor = highlight;
-                    entityGeometry.FrameWeight = Math.Max(entityGeometry.FrameWeight, 2);
-                }
-                geometry.IsSelected |= isSelected;
+                geometries[existing.ChartId].IsSelected |= isSelected;
                 DrawItemWithRelations(existing);
             }
 
@@ -246,7 +239,7 @@ namespace Zallatra.Visio.Domain
                 .SelectMany(d => d.Scheme.LinkTypes)
                 .FirstOrDefault(l => (l.StartEntityType == first.TypeName && l.EndEntityType == second.TypeName)
                                      || (l.StartEntityType == second.TypeName && l.EndEntityType == first.TypeName));
-            var newRelation = new Relation(selection[0], selection[1], RelationSubType.GetEmptyType(linkType)) { ConnectionId = null };
+            var newRelation = new Relation(selection[0], selection[1], RelationSubType.GetEmptyType(linkType));
             AddRelationItem(newRelation, Enumerable.Empty<Point>());
         }
 
@@ -306,16 +299,10 @@ namespace Zallatra.Visio.Domain
         {
             foreach (var item in SelectedChartItems)
             {
-                switch (geometries[item.ChartId])
+                if (geometries[item.ChartId] is FramedGeometry geometry)
                 {
-                    case EntityGeometry entityGeometry:
-                        entityGeometry.FrameColor = color;
-                        entityGeometry.FrameWeight = weight ?? entityGeometry.FrameWeight;
-                        break;
-                    case TextBlockGeometry textGeometry:
-                        textGeometry.FrameColor = color;
-                        textGeometry.FrameWeight = weight ?? textGeometry.FrameWeight;
-                        break;
+                    geometry.FrameColor = color;
+                    geometry.FrameWeight = weight ?? geometry.FrameWeight;
                 }
                 DrawItemWithRelations(item);
             }
@@ -400,7 +387,7 @@ namespace Zallatra.Visio.Domain
 
             public override void Execute(Dictionary<string, object> parameters)
             {
-                action(parameters ?? new Dictionary<string, object>());
+                action(parameters);
             }
 
             public override void Finish()
@@ -420,6 +407,7 @@ namespace Zallatra.Visio.Domain
             private readonly Chart chart;
             private List<ChartItem> laidOut;
             private Point[] positions;
+            private List<Size> sizes;
 
             public RelayoutCommand(Chart chart)
             {
@@ -431,12 +419,13 @@ namespace Zallatra.Visio.Domain
             public override void Execute(Dictionary<string, object> parameters)
             {
                 laidOut = chart.items.ToList();
+                sizes = laidOut.Select(chart.GetSize).ToList();
                 var index = laidOut.Select((item, i) => new { item, i }).ToDictionary(p => p.item, p => p.i);
                 var configuration = ApplicationConfiguration.Instance;
                 var layout = new ForceDirectedLayout(configuration.OptimalLength, (int)configuration.IterationCount);
                 positions = layout.Compute(
                     laidOut.Select(chart.GetCenter).ToList(),
-                    laidOut.Select(chart.GetSize).ToList(),
+                    sizes,
                     chart.relations.Select(r => Tuple.Create(index[r.Source], index[r.Target])).ToList(),
                     OnProgressChanged);
             }
@@ -445,7 +434,6 @@ namespace Zallatra.Visio.Domain
             {
                 if (positions.Length > 0)
                 {
-                    var sizes = laidOut.Select(chart.GetSize).ToList();
                     var left = positions.Select((p, i) => p.X - sizes[i].Width / 2).Min();
                     var top = positions.Select((p, i) => p.Y - sizes[i].Height / 2).Min();
                     var shift = new Vector(Margin - left, Margin - top);

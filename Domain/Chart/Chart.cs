@@ -283,17 +283,17 @@ namespace Zallatra.Visio.Domain
             geometry.IsFolded = IsFolding;
             geometry.LinePoints = new List<Point> { first, last };
 
-            var arrowType = relation.Type?.ArrowType ?? "None";
-            var arrows = new List<Point>();
-            if (arrowType == "Forward" || arrowType == "Both")
-                arrows.AddRange(GetArrow(nodes.Count > 0 ? nodes[nodes.Count - 1] : first, last, relation.Weight));
-            if (arrowType == "Backward" || arrowType == "Both")
-                arrows.AddRange(GetArrow(nodes.Count > 0 ? nodes[0] : last, first, relation.Weight));
-            geometry.ArrowPoints = arrows.Count > 0 ? arrows : null;
-
             var points = new List<Point> { first };
             points.AddRange(nodes);
             points.Add(last);
+            var arrowType = relation.Type?.ArrowType ?? "None";
+            var arrows = new List<Point>();
+            if (arrowType == "Forward" || arrowType == "Both")
+                arrows.AddRange(GetArrow(points[points.Count - 2], last, relation.Weight));
+            if (arrowType == "Backward" || arrowType == "Both")
+                arrows.AddRange(GetArrow(points[1], first, relation.Weight));
+            geometry.ArrowPoints = arrows.Count > 0 ? arrows : null;
+
             var middle = (points.Count - 1) / 2;
             geometry.LabelPosition = points[middle] + (points[middle + 1] - points[middle]) / 2;
 
@@ -420,8 +420,6 @@ namespace Zallatra.Visio.Domain
 
         private void RemoveAll()
         {
-            foreach (var relation in relations.ToList())
-                RemoveRelation(relation);
             foreach (var item in items.ToList())
                 RemoveItem(item);
         }

@@ -70,13 +70,7 @@ namespace Zallatra.Visio.Domain.DependencyScheme
         public RelationSubType Clone()
         {
             var clone = (RelationSubType)MemberwiseClone();
-            clone.Attributes = Attributes.Select(a => new RelationSubTypeAttribute
-            {
-                Label = a.Label,
-                DbName = a.DbName,
-                Type = a.Type,
-                IsDisplay = a.IsDisplay
-            }).ToList();
+            clone.Attributes = Attributes.Select(a => CopyAttribute(a, a.IsDisplay)).ToList();
             return clone;
         }
 
@@ -87,14 +81,11 @@ namespace Zallatra.Visio.Domain.DependencyScheme
         public static RelationSubType GetEmptyType(LinkType parent)
         {
             var type = new RelationSubType { Name = MockName, Label = string.Empty, Parent = parent ?? new LinkType() };
-            type.Attributes = type.Parent.Attributes.Select(a => new RelationSubTypeAttribute
-            {
-                Label = a.Label,
-                DbName = a.DbName,
-                Type = a.Type,
-                IsDisplay = true
-            }).ToList();
+            type.Attributes = type.Parent.Attributes.Select(a => CopyAttribute(a, true)).ToList();
             return type;
         }
+
+        private static RelationSubTypeAttribute CopyAttribute(BaseEntityAttribute attribute, bool isDisplay) =>
+            new RelationSubTypeAttribute { Label = attribute.Label, DbName = attribute.DbName, Type = attribute.Type, IsDisplay = isDisplay };
     }
 }

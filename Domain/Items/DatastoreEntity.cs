@@ -13,14 +13,14 @@ namespace Zallatra.Visio.Domain.Items
         public DatastoreEntity(Dictionary<string, EntityType> types) : base(types)
         {
             Backend = new DatastoreEntityBackend();
-            View = new DatastoreEntityView(this);
+            base.View = new DatastoreEntityView(this);
         }
 
         public override ChartItemType ItemType => ChartItemType.DatastoreEntity;
 
         public DatastoreEntityBackend Backend { get; private set; }
 
-        public new DatastoreEntityView View { get; private set; }
+        public new DatastoreEntityView View => (DatastoreEntityView)base.View;
     }
 
     /// <summary>

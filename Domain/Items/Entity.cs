@@ -51,7 +51,7 @@ namespace Zallatra.Visio.Domain.Items
 
         public string TypeName => Types.Values.Select(t => t.Name).FirstOrDefault();
 
-        public EntityView View { get; private set; }
+        public EntityView View { get; protected set; }
 
         /// <summary>
         /// Replaces the attribute values with the given ones.

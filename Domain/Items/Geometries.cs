@@ -14,27 +14,37 @@ namespace Zallatra.Visio.Domain.Items
 
         public bool IsSelected { get; set; }
 
-        public virtual ChartItemGeometry Clone()
+        public ChartItemGeometry Clone()
         {
             return (ChartItemGeometry)MemberwiseClone();
         }
     }
 
     /// <summary>
-    /// An entity's place, frame ("Transparent" means none), icon size and folding.
+    /// An item's place and frame ("Transparent" means none).
     /// </summary>
-    public class EntityGeometry : ChartItemGeometry
+    public class FramedGeometry : ChartItemGeometry
     {
-        public EntityGeometry()
+        public FramedGeometry()
         {
             FrameColor = "Transparent";
-            IconWidth = 32;
-            IconHeight = 32;
         }
 
         public string FrameColor { get; set; }
 
         public int FrameWeight { get; set; }
+    }
+
+    /// <summary>
+    /// An entity's place, frame, icon size and folding.
+    /// </summary>
+    public class EntityGeometry : FramedGeometry
+    {
+        public EntityGeometry()
+        {
+            IconWidth = 32;
+            IconHeight = 32;
+        }
 
         public int IconWidth { get; set; }
 
@@ -46,16 +56,8 @@ namespace Zallatra.Visio.Domain.Items
     /// <summary>
     /// A text block's place and frame.
     /// </summary>
-    public class TextBlockGeometry : ChartItemGeometry
+    public class TextBlockGeometry : FramedGeometry
     {
-        public TextBlockGeometry()
-        {
-            FrameColor = "Transparent";
-        }
-
-        public string FrameColor { get; set; }
-
-        public int FrameWeight { get; set; }
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ namespace Zallatra.Visio.Domain.Items
         /// One row (label, value, icon) for each chart-card entry of the entity's types that has a
         /// value.
         /// </summary>
-        public DataTable ChartCardAttributes
+        public virtual DataTable ChartCardAttributes
         {
             get
             {
@@ -44,22 +44,18 @@ namespace Zallatra.Visio.Domain.Items
     /// What a data-source entity shows on the chart: rows (id, label, value, icon), the first
     /// naming its data sources with id DATA_SOURCE.
     /// </summary>
-    public class DatastoreEntityView
+    public class DatastoreEntityView : EntityView
     {
         public const string DataSourceRowId = "DATA_SOURCE";
 
         private readonly DatastoreEntity entity;
 
-        public DatastoreEntityView(DatastoreEntity entity)
+        public DatastoreEntityView(DatastoreEntity entity) : base(entity)
         {
             this.entity = entity;
         }
 
-        public string Label => entity.Label;
-
-        public string IconName => entity.IconName;
-
-        public DataTable ChartCardAttributes
+        public override DataTable ChartCardAttributes
         {
             get
             {

@@ -43,8 +43,8 @@ namespace Zallatra.Visio.Controls
                 writer.Write((short)0);
                 writer.Write((short)2);
                 writer.Write((short)1);
-                writer.Write((byte)(width >= 256 ? 0 : width));
-                writer.Write((byte)(height >= 256 ? 0 : height));
+                writer.Write((byte)width);
+                writer.Write((byte)height);
                 writer.Write((byte)0);
                 writer.Write((byte)0);
                 writer.Write((short)Math.Min((int)(xHotSpot * scale), width - 1));

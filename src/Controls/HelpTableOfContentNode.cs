@@ -11,7 +11,7 @@ namespace Zallatra.Visio.Controls
         {
             Title = title;
             Href = href;
-            Nodes = nodes ?? new ObservableCollection<HelpTableOfContentNode>();
+            Nodes = nodes;
         }
 
         public string Title { get; private set; }

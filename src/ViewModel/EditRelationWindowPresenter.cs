@@ -355,7 +355,7 @@ namespace Zallatra.Visio.ViewModel
 		/// Извлечь доступные атрибуты из типа.
 		/// </summary>
 		/// <param name="type">Тип связи.</param>
-		private List<BaseEntityAttribute> GetAttributes(RelationSubType type)
+		internal List<BaseEntityAttribute> GetAttributes(RelationSubType type)
 		{
 			// Keeps only displayed subtype attributes whose DbName also exists on the parent type.
 			var subTypeAttributes = type.Attributes.Where(at => at.IsDisplay).ToList();

@@ -46,9 +46,8 @@ namespace Zallatra.Visio.Stubs
                 return;
 
             // The keys of the selected entities of this source, the links at them and their other ends.
-            var selected = chart.GetSelection<DatastoreEntity>()
-                .Where(e => e.Backend.GetConnections().Contains(connectionId))
-                .Select(e => e.Backend.GetKey(connectionId)).Distinct().ToList();
+            var selectedEntities = chart.GetSelection<DatastoreEntity>().Where(e => e.Backend.GetConnections().Contains(connectionId)).ToList();
+            var selected = selectedEntities.Select(e => e.Backend.GetKey(connectionId)).Distinct().ToList();
             var links = selected.SelectMany(datastore.GetLinks).Distinct().ToList();
             var linkedKeys = links.SelectMany(l => new[] { l.From, l.To }).Distinct().Where(k => !selected.Contains(k)).ToList();
 
@@ -68,8 +67,7 @@ namespace Zallatra.Visio.Stubs
             var entities = selected.Concat(linkedKeys).ToDictionary(k => k, k => datastore.CreateEntity(connectionId, k));
             var items = linkedKeys.Select(k => (ChartItem)entities[k]).ToList();
             items.AddRange(links.Select(l => datastore.CreateRelation(connectionId, l, entities[l.From], entities[l.To])));
-            var first = chart.GetSelection<DatastoreEntity>().First(e => e.Backend.GetConnections().Contains(connectionId));
-            var geometry = chart.ChartItemsGeometries[first.ChartId];
+            var geometry = chart.ChartItemsGeometries[selectedEntities[0].ChartId];
             AddItems(items, new Point(geometry.CenterX, geometry.CenterY + LinearAlgorithm.Step));
         }
 

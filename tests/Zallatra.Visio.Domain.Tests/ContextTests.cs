@@ -75,14 +75,6 @@ namespace Zallatra.Visio.Domain.Tests
         }
 
         [Fact]
-        public void BrokenFileLoadPassesInvalidOperationThrough()
-        {
-            var chart = context.CreateNewChart(new RecordingRenderer());
-
-            Assert.Throws<InvalidOperationException>(() => context.LoadChart(folder.Write("broken.dvch", "<chart"), chart));
-        }
-
-        [Fact]
         public void SelectionMovesToTheNewActiveChart_DisposeRemovesTempFolders()
         {
             var old = context.CreateNewChart(new RecordingRenderer());

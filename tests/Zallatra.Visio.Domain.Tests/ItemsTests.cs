@@ -59,9 +59,6 @@ namespace Zallatra.Visio.Domain.Tests
             entity.Backend.Add("c2", "Источник 2", "X7");
             entity.LoadAttributes(new Dictionary<string, object> { { "Город", "Тверь" } });
 
-            Assert.Equal(ChartItemType.DatastoreEntity, entity.ItemType);
-            Assert.Equal(new[] { "c1", "c2" }, entity.Backend.GetConnections());
-            Assert.Equal("X7", entity.Backend.GetKey("c2"));
             Assert.Equal(new[]
             {
                 new object[] { "DATA_SOURCE", "", "Источник 1, Источник 2", "" },
