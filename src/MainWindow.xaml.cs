@@ -783,8 +783,10 @@ namespace Zallatra.Visio {
                 SwitchMode();
             }
             var executingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            var stream = executingAssembly.GetManifestResourceStream("Zallatra.Visio.Icons.editing-text-cur.png");
-            Cursor = CursorHelper.CreateCursor(new System.Drawing.Bitmap(stream), 0, 0);
+            using (var stream = executingAssembly.GetManifestResourceStream("Zallatra.Visio.Icons.editing-text-cur.png"))
+            using (var bitmap = new System.Drawing.Bitmap(stream)) {
+                Cursor = CursorHelper.CreateCursor(bitmap, 0, 0);
+            }
             presenter.InitAddingItem(ChartItemType.Text);
         }
 
@@ -799,7 +801,9 @@ namespace Zallatra.Visio {
             var button = (Button) sender;
             var imgPath = ((Image) button.Content).Source.ToString();
             var path = new Uri(imgPath).LocalPath;
-            Cursor = CursorHelper.CreateCursor(new System.Drawing.Bitmap(path), 0, 0);
+            using (var bitmap = new System.Drawing.Bitmap(path)) {
+                Cursor = CursorHelper.CreateCursor(bitmap, 0, 0);
+            }
             presenter.InitAddingItem(ChartItemType.Entity, ((EntityArchetype) cbArchetypes.SelectedItem).Name,
                 button.Tag.ToString());
         }

@@ -120,7 +120,8 @@ namespace Zallatra.Visio.Controls
         internal void TopLayerMouseLeftUp(MouseButtonEventArgs e)
         {
             var activeVisual = owner.GetVisualByMouseEvent(e);
-            if (activeVisual == null)
+            // A selection band released over an item or link ends as one released on empty area.
+            if (activeVisual == null || mouseHandlingMode == MouseHandlingMode.DraggingSelectionInit || mouseHandlingMode == MouseHandlingMode.DraggingSelection)
             {
                 BottomLayerMouseUp(e);
                 return;

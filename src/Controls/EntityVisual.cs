@@ -197,14 +197,15 @@ namespace Zallatra.Visio.Controls {
 
                 drawBackground(drawingContext);
 
-                // drawIcon and drawLabel are set only for a non-empty icon name or label, so these
-                // checks must match the ones in Prepare.
-                if(!string.IsNullOrEmpty(dataContext.IconName)) {
-                    drawIcon(drawingContext);
+                // drawIcon and drawLabel are set only for a non-empty icon name or label of the
+                // view, so these checks read the view as Prepare does; after a Rebind without
+                // Prepare they may still be unset.
+                if(!string.IsNullOrEmpty(dataContextView.IconName)) {
+                    drawIcon?.Invoke(drawingContext);
                 }
 
-                if(!string.IsNullOrEmpty(dataContext.Label)) {
-                    drawLabel(drawingContext);
+                if(!string.IsNullOrEmpty(dataContextView.Label)) {
+                    drawLabel?.Invoke(drawingContext);
                 }
 
                 if(!innerGeometry.IsFolded) {

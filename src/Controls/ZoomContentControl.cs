@@ -141,8 +141,9 @@ namespace Zallatra.Visio.Controls
 
         protected override Size ArrangeOverride(Size arrangeBounds)
         {
-            // Arranges the content at its desired size, not at the final bounds.
-            Size finalSize = base.ArrangeOverride(DesiredSize);
+            // Arranges the content at its natural size, at least the viewport, so that none of it
+            // is clipped; the control itself takes the final bounds.
+            base.ArrangeOverride(new Size(Math.Max(arrangeBounds.Width, content.DesiredSize.Width), Math.Max(arrangeBounds.Height, content.DesiredSize.Height)));
 
             if (content.DesiredSize != unScaledExtent)
             {
@@ -156,7 +157,7 @@ namespace Zallatra.Visio.Controls
             viewport = arrangeBounds;
             UpdateScrollOwner();
 
-            return finalSize;
+            return arrangeBounds;
         }
 
         /// <summary>
@@ -346,7 +347,7 @@ namespace Zallatra.Visio.Controls
         }
 
         /// <summary>
-        /// Only adjusts the offsets recorded for the scroll bars. The translation is not moved, and
+        /// Scrolls, within the scrollable range, so that the visual's rectangle comes into view;
         /// the rectangle is returned as given.
         /// </summary>
         public Rect MakeVisible(Visual visual, Rect rectangle)
@@ -355,6 +356,8 @@ namespace Zallatra.Visio.Controls
                 return rectangle;
 
             var rect = visual.TransformToAncestor(content).TransformBounds(rectangle);
+            // Scroll offsets are in scaled content units.
+            rect.Scale(ContentScale, ContentScale);
             var visRect = new Rect(contentOffset.X, contentOffset.Y, viewport.Width, viewport.Height);
 
             if (rect.Contains(visRect))
@@ -380,8 +383,8 @@ namespace Zallatra.Visio.Controls
                 y = rect.Bottom - visRect.Bottom;
             }
 
-            contentOffset.X += x;
-            contentOffset.Y += y;
+            SetHorizontalOffset(contentOffset.X + x);
+            SetVerticalOffset(contentOffset.Y + y);
             return rectangle;
         }
 

@@ -175,7 +175,6 @@ namespace Zallatra.Visio.ViewModel
 
         private void UpdateData()
         {
-            dataContext.LabelAttribute = LabelAttribute.Label;
             var dict = new Dictionary<string, object>();
             foreach (var entityAttribute in Attributes)
             {
@@ -195,6 +194,8 @@ namespace Zallatra.Visio.ViewModel
                     dict[entityAttribute.Label] = at;
                 }
             }
+            // Set only once every value has been read, so that a bad number changes nothing.
+            dataContext.LabelAttribute = LabelAttribute.Label;
             dataContext.LoadAttributes(dict);
             // Stores only the last URI segment, the file name, matching how SetIconName looks
             // icons up.

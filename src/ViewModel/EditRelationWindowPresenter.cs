@@ -308,6 +308,27 @@ namespace Zallatra.Visio.ViewModel
 		/// </summary>
 		public void UpdateRelation()
 		{
+			// The values are read first: non-numeric text in a number throws before the relation
+			// changes.
+			var values = new Dictionary<string, object>();
+			foreach (var a in GetAttributes(IsExistingType ? selectedRelationSubType : customRelationSubType))
+			{
+				var value = view.GetAttributeValue(a.Label);
+				if (value == null)
+				{
+					// A missing value in the view clears the attribute on the relation.
+					values[a.DbName] = null;
+				}
+				else if (a.Type == "Number")
+				{
+					// The comma is replaced so "1,5" and "1.5" both give 1.5 under the invariant
+					// culture. Non-numeric text throws FormatException.
+					values[a.DbName] = double.Parse(value.ToString().Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture.NumberFormat);
+				}
+				else
+					values[a.DbName] = value;
+			}
+
 			if (!IsExistingType)
 			{
 				// Only a custom type carries the arrow, color and weight from the form. For an
@@ -322,23 +343,8 @@ namespace Zallatra.Visio.ViewModel
 				relation.Type = selectedRelationSubType;
 			}
 
-			foreach (var a in GetAttributes(relation.Type))
-			{
-				var value = view.GetAttributeValue(a.Label);
-				if (value == null)
-				{
-					// A missing value in the view clears the attribute on the relation.
-					relation[a.DbName] = null;
-				}
-				else if (a.Type == "Number")
-				{
-					// The comma is replaced so "1,5" and "1.5" both give 1.5 under the invariant
-					// culture. Non-numeric text throws FormatException.
-					relation[a.DbName] = double.Parse(value.ToString().Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture.NumberFormat);
-				}
-				else
-					relation[a.DbName] = value;
-			}
+			foreach (var pair in values)
+				relation[pair.Key] = pair.Value;
 
 			// The updated relation is committed through the chart's AddRelation command.
 			applicationContext.ActiveChart.ExecuteCommand(

@@ -59,9 +59,8 @@ namespace Zallatra.Visio.ViewModel
 
 		public override int GetHashCode()
 		{
-			// Label and Value must be non-null here. A default-constructed struct makes this throw
-			// NullReferenceException.
-			return Label.GetHashCode() ^ Value.GetHashCode();
+			// Only Value, as in Equals, so that equal pairs share a hash code.
+			return value == null ? 0 : value.GetHashCode();
 		}
 
 		/// <summary>

@@ -4,6 +4,7 @@ using System.Linq;
 using Xunit;
 using Zallatra.Visio.Domain.DependencyScheme;
 using Zallatra.Visio.Domain.Items;
+using Zallatra.Visio.ViewModel;
 
 namespace Zallatra.Visio.Domain.Tests
 {
@@ -107,6 +108,13 @@ namespace Zallatra.Visio.Domain.Tests
             Assert.Same(linkType, empty.Parent);
             Assert.Equal("POSITION", Assert.Single(empty.Attributes, a => a.IsDisplay).DbName);
             Assert.Empty(RelationSubType.GetEmptyType(null).Parent.Attributes);
+        }
+
+        [Fact]
+        public void LabeledValuesWithOneValueAreOneKey()
+        {
+            var values = new HashSet<LabeledValue> { new LabeledValue("Имя", "Анна"), new LabeledValue("Name", "Анна"), default(LabeledValue) };
+            Assert.Equal(2, values.Count);
         }
 
         [Fact]
