@@ -788,7 +788,7 @@ namespace Zallatra.Visio.Controls
 
             // Tips are only created for database entities, so the cast to DatastoreEntity relies
             // on the callers' ItemType checks.
-            this.currentTip = new EntityManupaltionTip((DatastoreEntity)vertex.DataContext)
+            this.currentTip = new EntityManipulationTip((DatastoreEntity)vertex.DataContext)
                                   {
                                       Placement = PlacementMode.Relative,
                                       PlacementTarget = this
@@ -1059,7 +1059,7 @@ namespace Zallatra.Visio.Controls
         }
         #endregion
 
-        private EntityManupaltionTip currentTip = null;
+        private EntityManipulationTip currentTip = null;
 
         private void CurrentTipOnExpandPreviewButtonClick(object sender, string connectionName)
         {

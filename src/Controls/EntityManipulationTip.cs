@@ -12,7 +12,7 @@ namespace Zallatra.Visio.Controls
     /// Всплывающая подсказка над объектом источника данных: по строке на каждый источник с
     /// кнопками "Развернуть" и "Предпросмотр". События несут имя источника данных.
     /// </summary>
-    public class EntityManupaltionTip : Popup
+    public class EntityManipulationTip : Popup
     {
         private const double RowHeight = 28;
 
@@ -20,7 +20,7 @@ namespace Zallatra.Visio.Controls
 
         public event EventHandler<string> ExpandPreviewButtonClick;
 
-        public EntityManupaltionTip(DatastoreEntity entity)
+        public EntityManipulationTip(DatastoreEntity entity)
         {
             StaysOpen = false;
             AllowsTransparency = true;
