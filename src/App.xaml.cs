@@ -55,7 +55,7 @@ namespace Zallatra.Visio
             var window = MainWindow as MainWindow;
             if (window != null)
             {
-                window.IsUnexpectedShutdown();
+                window.MarkUnexpectedShutdown();
                 window.Close();
             }
             // Окно могло ещё не открыться: завершаем приложение явно.

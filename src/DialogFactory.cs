@@ -130,9 +130,9 @@ namespace Zallatra.Visio
 
         public void ShowEditRelationWindow(Relation relation)
         {   
-            EditRelationWindow entityWindow = new EditRelationWindow(applicationContext,
+            EditRelationWindow relationWindow = new EditRelationWindow(applicationContext,
                 relation) { Owner = mainWindow };
-            entityWindow.ShowDialog();
+            relationWindow.ShowDialog();
         }
 
         public string OpenFileDialogShow(string filter, string defaultExtension)

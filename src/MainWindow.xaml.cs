@@ -264,7 +264,7 @@ namespace Zallatra.Visio {
             SetSideEntityCard();
         }
 
-        internal void IsUnexpectedShutdown () {
+        internal void MarkUnexpectedShutdown () {
             isUnexpectedShutdown = true;
         }
 
@@ -637,11 +637,11 @@ namespace Zallatra.Visio {
 
         /// <summary>
         /// During InitializeComponent, btnPointer gets IsChecked="True" and fires this handler
-        /// before btnManipulater and tcCharts are created. The null checks cover that moment.
+        /// before btnManipulator and tcCharts are created. The null checks cover that moment.
         /// </summary>
         private void BtnPointer_OnChecked (object sender, RoutedEventArgs e) {
-            if (btnManipulater != null)
-                btnManipulater.IsChecked = false;
+            if (btnManipulator != null)
+                btnManipulator.IsChecked = false;
             if (tcCharts != null) {
                 var tabItem = (ChromeTabs.ChromeTabItem)tcCharts.SelectedItem;
                 var chart = (ChartControl)tabItem.Content;
@@ -651,19 +651,19 @@ namespace Zallatra.Visio {
         }
 
         /// <summary>
-        /// btnPointer and btnManipulater act as a pair: unchecking one checks the other. Their
+        /// btnPointer and btnManipulator act as a pair: unchecking one checks the other. Their
         /// Checked/Unchecked handlers call each other through IsChecked, so the mode always ends up
         /// set on the selected chart.
         /// </summary>
         private void BtnPointer_OnUnchecked (object sender, RoutedEventArgs e) {
-            btnManipulater.IsChecked = true;
+            btnManipulator.IsChecked = true;
             var tabItem = (ChromeTabs.ChromeTabItem) tcCharts.SelectedItem;
             var chart = (ChartControl) tabItem.Content;
             btnAddNode.IsEnabled = false;
             chart.SetManipulatorMode();
         }
 
-        private void BtnManipulater_OnChecked (object sender, RoutedEventArgs e) {
+        private void BtnManipulator_OnChecked (object sender, RoutedEventArgs e) {
             btnPointer.IsChecked = false;
             var tabItem = (ChromeTabs.ChromeTabItem) tcCharts.SelectedItem;
             var chart = (ChartControl) tabItem.Content;
@@ -671,7 +671,7 @@ namespace Zallatra.Visio {
             chart.SetManipulatorMode();
         }
 
-        private void BtnManipulater_OnUnchecked (object sender, RoutedEventArgs e) {
+        private void BtnManipulator_OnUnchecked (object sender, RoutedEventArgs e) {
             btnPointer.IsChecked = true;
             var tabItem = (ChromeTabs.ChromeTabItem) tcCharts.SelectedItem;
             var chart = (ChartControl) tabItem.Content;
@@ -779,7 +779,7 @@ namespace Zallatra.Visio {
         /// cursor comes from an embedded resource.
         /// </summary>
         private void BtnAddText_OnClick(object sender, RoutedEventArgs e) {
-            if (IsManipulaterMode()) {
+            if (IsManipulatorMode()) {
                 SwitchMode();
             }
             var executingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
@@ -795,7 +795,7 @@ namespace Zallatra.Visio {
         /// The button Tag carries the entity type name from the palette binding.
         /// </summary>
         private void PanelItem_OnClick (object sender, RoutedEventArgs e) {
-            if (IsManipulaterMode()) {
+            if (IsManipulatorMode()) {
                 SwitchMode();
             }
             var button = (Button) sender;
@@ -816,16 +816,16 @@ namespace Zallatra.Visio {
             if (IsPointerMode()) {
                 btnPointer.IsChecked = false;
             }
-            else if (IsManipulaterMode()) {
-                btnManipulater.IsChecked = false;
+            else if (IsManipulatorMode()) {
+                btnManipulator.IsChecked = false;
             }
         }
 
         /// <summary>
         /// IsChecked is a nullable bool, so null counts as not checked.
         /// </summary>
-        private bool IsManipulaterMode () {
-            return btnManipulater.IsChecked != null && ((bool) btnManipulater.IsChecked);
+        private bool IsManipulatorMode () {
+            return btnManipulator.IsChecked != null && ((bool) btnManipulator.IsChecked);
         }
 
         private bool IsPointerMode () {

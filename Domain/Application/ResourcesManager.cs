@@ -35,7 +35,7 @@ namespace Zallatra.Visio.Domain
             return new Uri(Path.GetFullPath(file));
         }
 
-        public string GetDirectiryByArchetype(string archetypeName)
+        public string GetDirectoryByArchetype(string archetypeName)
         {
             return Path.Combine(ArchetypesDirectory, archetypeName);
         }

@@ -43,8 +43,8 @@ namespace Zallatra.Visio.Controls
             {
                 #region labelRectCalculate
                 var labelFormatted = new FormattedText(DataContext.Label, CultureInfo.InstalledUICulture, FlowDirection.LeftToRight, _labelFont, labelFontSize, brush);
-                var wLabelBegin = labelFormatted.Width;
-                var hLabelBegin = labelFormatted.Height;
+                var labelBoxWidth = labelFormatted.Width;
+                var labelBoxHeight = labelFormatted.Height;
                 var list = new List<FormattedText>();
                 if (!innerGeometry.IsFolded)
                 {
@@ -79,25 +79,25 @@ namespace Zallatra.Visio.Controls
                     #endregion
                     if (list.Any())
                     {
-                        wLabelBegin = Math.Max(wLabelBegin, list.Max(fa => fa.Width));
+                        labelBoxWidth = Math.Max(labelBoxWidth, list.Max(fa => fa.Width));
                         // The total height adds 2 units of spacing under every line but the last,
                         // matching the 2-unit steps in the drawing loop below: label 16 and two
                         // lines of 14 give 16+28+2 = 46.
-                        hLabelBegin += list.Sum(fa => fa.Height) + 2 * list.Count - 2;
+                        labelBoxHeight += list.Sum(fa => fa.Height) + 2 * list.Count - 2;
                     }
                 }
                 var labelPosition = innerGeometry.LabelPosition;
-                var left = labelPosition.X - wLabelBegin/2;
-                var top = labelPosition.Y - hLabelBegin/2;
+                var left = labelPosition.X - labelBoxWidth/2;
+                var top = labelPosition.Y - labelBoxHeight/2;
                 #endregion
                 // The transparent rectangle fills the whole caption box so it can be hit-tested,
                 // gaps included.
-                dc.DrawRectangle(Brushes.Transparent, null, new Rect(left, top, wLabelBegin, hLabelBegin));
+                dc.DrawRectangle(Brushes.Transparent, null, new Rect(left, top, labelBoxWidth, labelBoxHeight));
                 //отрисовать подпись к стрелке
                 if (!string.IsNullOrEmpty(DataContext.Label))
                 {
-                    dc.DrawRectangle(Brushes.White, null, new Rect(left + wLabelBegin / 2 - labelFormatted.Width / 2, top + 2, labelFormatted.Width, labelFormatted.Height));
-                    dc.DrawText(labelFormatted, new Point(left + wLabelBegin / 2 - labelFormatted.Width / 2, top + 2));
+                    dc.DrawRectangle(Brushes.White, null, new Rect(left + labelBoxWidth / 2 - labelFormatted.Width / 2, top + 2, labelFormatted.Width, labelFormatted.Height));
+                    dc.DrawText(labelFormatted, new Point(left + labelBoxWidth / 2 - labelFormatted.Width / 2, top + 2));
                 }
                 if (!innerGeometry.IsFolded)
                 {

@@ -155,13 +155,13 @@ namespace Zallatra.Visio.Controls {
             if(!innerGeometry.IsFolded) {
                 // Rows start below the frame or icon band, the label and two 2 px gaps, and each
                 // closure captures its own row top.
-                var top1 = baseY + frameOffset + 2 + labelText.Height + 2;
+                var attributesY = baseY + frameOffset + 2 + labelText.Height + 2;
                 drawAttributes = new Action<DrawingContext>[formattedAttributes.Count];
                 for(int i = 0; i < formattedAttributes.Count; i++) {
                     // The index and top are copied into locals so each lambda keeps its own values
                     // and not the loop's final ones.
                     int closureIndex = i;
-                    double closureLastTop = top1;
+                    double closureLastTop = attributesY;
                     drawAttributes[i] = (dwc) => {
                         if(!string.IsNullOrEmpty(icons[closureIndex])) {
                             var iconUri = new Uri(string.Format("pack://application:,,,/Icons/{0}", icons[closureIndex]));
@@ -172,7 +172,7 @@ namespace Zallatra.Visio.Controls {
                         dwc.DrawRectangle(Brushes.White, null, new Rect(baseX + attributeIconCellSize, closureLastTop, formattedAttributes[closureIndex].Width, formattedAttributes[closureIndex].Height));
                         dwc.DrawText(formattedAttributes[closureIndex], new Point(baseX + attributeIconCellSize, closureLastTop));
                     };
-                    top1 += formattedAttributes[i].Height + 2;
+                    attributesY += formattedAttributes[i].Height + 2;
                 }
             }
         }

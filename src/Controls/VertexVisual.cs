@@ -131,8 +131,8 @@ namespace Zallatra.Visio.Controls
                 // before the 9-pixel margin is added.
                 var frameCenterY = innerGeometry.CenterY - (Height / 2.0) + (d / 2.0);
 
-                var convertFromString = new BrushConverter();
-                var frameColorBrush = convertFromString.ConvertFromString(innerGeometry.FrameColor) as SolidColorBrush;
+                var brushConverter = new BrushConverter();
+                var frameColorBrush = brushConverter.ConvertFromString(innerGeometry.FrameColor) as SolidColorBrush;
                 drawFrame = (DrawingContext dwc) =>
                     dwc.DrawEllipse(null,
                                    new Pen(frameColorBrush, weight),

@@ -48,25 +48,25 @@ namespace Zallatra.Visio.Controls
         }
 
         /// <summary>
-        /// Keeps the content point under sParent fixed on screen while the scale changes. The scale
+        /// Keeps the content point under zoomCenter fixed on screen while the scale changes. The scale
         /// is clamped to the range 0.05 to 1000.
         /// </summary>
-        public void ZoomAboutPoint(double newContentScale, Point sParent)
+        public void ZoomAboutPoint(double newContentScale, Point zoomCenter)
         {
             // Screen to content coordinates before the scale changes.
-            double contentOffsetX = (sParent.X - contentOffsetTransform.X) / contentScaleTransform.ScaleX;
-            double contentOffsetY = (sParent.Y - contentOffsetTransform.Y) / contentScaleTransform.ScaleY;
-            Point cParent = new Point(contentOffsetX, contentOffsetY);
+            double contentOffsetX = (zoomCenter.X - contentOffsetTransform.X) / contentScaleTransform.ScaleX;
+            double contentOffsetY = (zoomCenter.Y - contentOffsetTransform.Y) / contentScaleTransform.ScaleY;
+            Point contentPoint = new Point(contentOffsetX, contentOffsetY);
 
             newContentScale = Math.Min(Math.Max(newContentScale, 0.05), 1000);
             ContentScale = newContentScale;
             contentScaleTransform.ScaleX = newContentScale;
             contentScaleTransform.ScaleY = newContentScale;
 
-            Point newPoint = contentOffsetTransform.Transform(contentScaleTransform.Transform(cParent));
+            Point newPoint = contentOffsetTransform.Transform(contentScaleTransform.Transform(contentPoint));
 
-            // Shifts the translation by however far that content point drifted from sParent.
-            double dx = newPoint.X - sParent.X, dy = newPoint.Y - sParent.Y;
+            // Shifts the translation by however far that content point drifted from zoomCenter.
+            double dx = newPoint.X - zoomCenter.X, dy = newPoint.Y - zoomCenter.Y;
             contentOffsetTransform.X -= dx;
             contentOffsetTransform.Y -= dy;
             UpdateScrollOwner();

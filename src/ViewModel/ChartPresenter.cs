@@ -211,15 +211,15 @@ namespace Zallatra.Visio.ViewModel
             return chart.GetChartBounds();
         }
 
-        public void ShowEditRelationWindow(Relation relaion)
+        public void ShowEditRelationWindow(Relation relation)
         {
-            if (relaion.ConnectionId != null)
+            if (relation.ConnectionId != null)
             {
             }
             else
             {
                 // Представление отношения
-                dialogFactory.ShowEditRelationWindow(relaion);
+                dialogFactory.ShowEditRelationWindow(relation);
             }
         }
 
@@ -241,8 +241,8 @@ namespace Zallatra.Visio.ViewModel
             // Up to 100 entities load without asking; from 101 on the user must confirm, and
             // declining cancels the creation.
             if (canceledEventArgs.Data <= 100) return;
-            var str = string.Format("Будет загружено {0} сущностей. Продолжить?", canceledEventArgs.Data);
-            var ok = dialogFactory.ShowQueryMessage(str);
+            var message = string.Format("Будет загружено {0} сущностей. Продолжить?", canceledEventArgs.Data);
+            var ok = dialogFactory.ShowQueryMessage(message);
             if (!ok)
                 canceledEventArgs.Cancel = true;
         }

@@ -123,7 +123,7 @@ namespace Zallatra.Visio.ViewModel
 
         public string GetInitialIconsDirectory()
         {
-            return applicationContext.ResourcesManager.GetDirectiryByArchetype(selectedParameters.ArchetypeName);
+            return applicationContext.ResourcesManager.GetDirectoryByArchetype(selectedParameters.ArchetypeName);
         }
         
         #region Private methods
@@ -178,8 +178,8 @@ namespace Zallatra.Visio.ViewModel
             var dict = new Dictionary<string, object>();
             foreach (var entityAttribute in Attributes)
             {
-                var at = view.GetAttributeValue(entityAttribute.Label);
-                if (at == null)
+                var value = view.GetAttributeValue(entityAttribute.Label);
+                if (value == null)
                 {
                     dict[entityAttribute.Label] = null;
                 }
@@ -187,11 +187,11 @@ namespace Zallatra.Visio.ViewModel
                 {
                     // Accepts both comma and dot as decimal separator: "3,5" and "3.5" both give
                     // 3.5. Text that is not a number throws FormatException.
-                    dict[entityAttribute.Label] = double.Parse(at.ToString().Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture.NumberFormat);
+                    dict[entityAttribute.Label] = double.Parse(value.ToString().Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture.NumberFormat);
                 }
                 else
                 {
-                    dict[entityAttribute.Label] = at;
+                    dict[entityAttribute.Label] = value;
                 }
             }
             // Set only once every value has been read, so that a bad number changes nothing.

@@ -390,13 +390,13 @@ namespace Zallatra.Visio.ViewModel
 			// Нужно сокращать?
 			if (value.Length <= maxLength) return value;
 
-			var commonIndex = value.IndexOf("\n");
+			var lineBreakIndex = value.IndexOf("\n");
 			// A line break inside the limit cuts the text there, so "Name\nDetails..." gives
 			// "Name...". A leading line break (index 0) falls through to a plain cut.
-			if (commonIndex > 0 && commonIndex <= maxLength)
+			if (lineBreakIndex > 0 && lineBreakIndex <= maxLength)
 			{
 				// Выбираем до первого переноса периода
-				return value.Substring(0, commonIndex).Trim() + "...";
+				return value.Substring(0, lineBreakIndex).Trim() + "...";
 			}
 			else
 				return (value.Substring(0, maxLength) + "...");

@@ -23,7 +23,7 @@ namespace Zallatra.Visio.Domain.Tests
                 Assert.Equal(new Uri(watermark), context.ResourcesManager.FindGlobalResource("watermark"));
                 Assert.Equal(man, context.ResourcesManager.FindGlobalResource("man.png").LocalPath);
                 Assert.Throws<FileNotFoundException>(() => context.ResourcesManager.FindGlobalResource("text"));
-                Assert.Equal(folder.Combine("resources", "archetypes", "Person"), context.ResourcesManager.GetDirectiryByArchetype("Person"));
+                Assert.Equal(folder.Combine("resources", "archetypes", "Person"), context.ResourcesManager.GetDirectoryByArchetype("Person"));
 
                 var archetypes = context.Metamodel.EntityArchetypes.ToList();
                 Assert.Equal(new[] { "Car", "Person" }, archetypes.Select(a => a.Name));
