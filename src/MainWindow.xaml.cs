@@ -459,7 +459,6 @@ namespace Zallatra.Visio {
             if (!selectedChart.IsModified) {
                 return true;
             }
-            bool result;
             if (selectedChart.IsFromFile) {
                 try {
                     selectedChart.Save();
@@ -489,8 +488,7 @@ namespace Zallatra.Visio {
             }
             // Reached only when the chart is modified and was not saved in place. ShowDialog here
             // returns true or false.
-            result = dialogResult.Value;
-            return result;
+            return dialogResult.Value;
         }
 
         private void BtnLoadChart_OnClick (object sender, RoutedEventArgs e) {

@@ -80,9 +80,7 @@ namespace Zallatra.Visio.Controls
 
         static ChartControl()
         {
-            Assembly _currentAssembly = Assembly.GetExecutingAssembly();
-            DirectoryInfo _directoryInfo = new FileInfo(_currentAssembly.Location).Directory;
-            _currentDirectory = _directoryInfo.FullName;
+            _currentDirectory = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory.FullName;
         }
 
         /// <summary>

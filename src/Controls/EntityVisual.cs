@@ -70,7 +70,7 @@ namespace Zallatra.Visio.Controls {
             var formattedAttributes = new System.Collections.Generic.List<FormattedText>();
             var icons = new System.Collections.Generic.List<string>();
             if(!innerGeometry.IsFolded) {
-                foreach(DataRow attribute in dataContextView.ChartCardAttributes.AsEnumerable().Cast<DataRow>()) {
+                foreach(DataRow attribute in dataContextView.ChartCardAttributes.AsEnumerable()) {
                     string label = attribute["label"].ToString();
                     string value = attribute["value"].ToString();
                     var valueBrush = Brushes.Black;

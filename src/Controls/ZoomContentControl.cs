@@ -39,7 +39,7 @@ namespace Zallatra.Visio.Controls
             if (content == null)
                 return;
 
-            contentScaleTransform = new ScaleTransform((double)ContentScale, (double)ContentScale);
+            contentScaleTransform = new ScaleTransform(ContentScale, ContentScale);
             contentOffsetTransform = new TranslateTransform();
             renderTransform = new TransformGroup();
             renderTransform.Children.Add(contentScaleTransform);
@@ -92,7 +92,7 @@ namespace Zallatra.Visio.Controls
         /// </summary>
         public Rect GetTransformedRectangle(Rect rect)
         {
-            Rect r = new Rect()
+            return new Rect()
             {
                 X = (rect.X - contentOffsetTransform.X) / contentScaleTransform.ScaleX,
                 Y = (rect.Y - contentOffsetTransform.Y) / contentScaleTransform.ScaleY,
@@ -100,8 +100,6 @@ namespace Zallatra.Visio.Controls
                 Height = rect.Height / contentScaleTransform.ScaleY,
 
             };
-
-            return r;
         }
 
         protected override Size MeasureOverride(Size constraint)

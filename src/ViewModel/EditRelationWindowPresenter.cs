@@ -371,13 +371,9 @@ namespace Zallatra.Visio.ViewModel
 			{
 				if (!type.Parent.Attributes.Any(at => at.DbName == relationAttribute.DbName))
 					subTypeAttributes.Remove(relationAttribute);
-				else
-					relationAttribute.Label = relationAttribute.Label;
 			}
 
-			var attributes = subTypeAttributes.Cast<BaseEntityAttribute>().ToList();
-
-			return attributes;
+			return subTypeAttributes.Cast<BaseEntityAttribute>().ToList();
 		}
 
 		/// <summary>

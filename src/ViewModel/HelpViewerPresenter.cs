@@ -47,14 +47,12 @@ namespace Zallatra.Visio.ViewModel
 		/// </summary>
 		public ObservableCollection<HelpTableOfContentNode> GetDocumentNodes()
 		{
-			// Получаем ссылку на документ
-			var document = contentDocument;
 			// ChildNodes.Item(1) is taken as the root element, so toc.xml is expected to have
 			// exactly one node, such as the XML declaration, before its root element.
 			var result = new ObservableCollection<HelpTableOfContentNode>();
 
 			// Собираем узлы первого уровня
-			foreach (XmlNode root in document.ChildNodes.Item(1))
+			foreach (XmlNode root in contentDocument.ChildNodes.Item(1))
 			{
 				if (root.Name != "page") continue;
 
